@@ -21,7 +21,7 @@ public class CreditTests {
         ShowCredit(delegate (Action<int, int> progress) {
             worker = Thread.CurrentThread.ManagedThreadId;
             progress(1, 2);
-            Thread.Sleep(2100);
+            Thread.Sleep(2600);
             Form splash = Application.OpenForms[0];
             shown = (string)splash.Invoke(new Func<string>(delegate { return splash.Controls[0].Text; }));
         });
