@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 
 /// <summary>
@@ -77,12 +76,11 @@ internal static class Sample {
         }
     }
 
-    /// <summary>The game's program as Prepare holds it: the original instruction at the
-    /// encoding offset, then patched in memory.</summary>
+    /// <summary>The game's program as Prepare holds it once its original instruction at the
+    /// encoding offset has been patched in memory.</summary>
     internal static byte[] Program() {
         int offset = (int)Private("EncodingOffset");
         byte[] exe = new byte[offset + 7];
-        Array.Copy((byte[])Private("OriginalInstruction"), 0, exe, offset, 7);
         Array.Copy((byte[])Private("Utf8Instruction"), 0, exe, offset, 7);
         return exe;
     }

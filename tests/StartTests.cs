@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Security.Cryptography;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -36,8 +36,7 @@ public class StartTests {
     [Fact]
     public void OneLauncherPerGameFolder() {
         string root = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).ToUpperInvariant();
-        string id;
-        using (SHA256 sha = SHA256.Create()) id = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(root))).Replace("-", "").ToLowerInvariant().Substring(0, 24);
+        string id = ((string)typeof(ChineseGame).GetMethod("Hash", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { Encoding.UTF8.GetBytes(root) })).Substring(0, 24);
         using (ManualResetEvent held = new ManualResetEvent(false), release = new ManualResetEvent(false)) {
             Thread holder = new Thread(delegate () {
                 using (Mutex mutex = new Mutex(true, "Local\\OneNightAfter_CHS_" + id)) { held.Set(); release.WaitOne(); mutex.ReleaseMutex(); }
