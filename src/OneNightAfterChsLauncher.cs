@@ -11,8 +11,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Text;
 using Microsoft.Win32.SafeHandles;
-using System.Reflection;
-using System.Runtime.InteropServices.ComTypes;
 
 internal static class ChineseGame
 {
