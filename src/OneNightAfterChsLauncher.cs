@@ -43,11 +43,10 @@ internal static class ChineseGame
                 // ownership, so it continues.
                 try { if (!startup.WaitOne(0)) return 0; }
                 catch (AbandonedMutexException) { }
-                bool quiet;
                 try {
                     // Only the single argument --prepare selects quiet mode, which skips the UI
                     // and the game launch.
-                    quiet = arguments.Length == 1 && arguments[0] == "--prepare";
+                    bool quiet = arguments.Length == 1 && arguments[0] == "--prepare";
                     if (!quiet) Application.EnableVisualStyles();
                     Prepare(quiet);
                     if (quiet) return 0;
@@ -89,7 +88,6 @@ internal static class ChineseGame
         CompactLayout layout = new CompactLayout(GameRoot, Runtime);
         List<CompactLayout.Item> missing = layout.NeedInstallation(hasPatch);
         if (missing.Count != 0 && !hasPatch) throw new IOException("缺少或损坏的中文资源：" + missing[0].Relative + "。请将完整补丁中的 chs 文件夹和中文入口重新解压到游戏目录。");
-        Action<Action<int, int>> prepare = null;
         using (LanguagePack language = hasPatch ? new LanguagePack(patchFile) : null) {
             if (hasPatch) {
                 // The pack is accepted if either its whole-file hash or its contents digest
@@ -104,24 +102,24 @@ internal static class ChineseGame
             // pack, any missing item has already thrown.
             CompactLayout.Item font = missing.Find(delegate (CompactLayout.Item i) { return i.Relative == "chsfont.arc"; });
             if (font != null) { language.MountFont(Runtime); layout.VerifyInstalled(font); missing.Remove(font); }
-            if (prepare == null) prepare = delegate (Action<int, int> progress) {
-                    for (int n = 0; n < missing.Count; n++) {
-                        CompactLayout.Item entry = missing[n];
-                        string output = Path.Combine(Runtime, entry.Relative);
-                        Directory.CreateDirectory(Path.GetDirectoryName(output));
-                        progress(n + 1, missing.Count);
-                        // exe already carries the in-memory encoding patch from above, so delta
-                        // copies take the patched bytes.
-                        if (entry.Relative == EngineExe) LanguagePack.PrepareEngine(exe, output);
-                        else if (!language.PrepareArchive(entry.Relative, Path.Combine(GameRoot, entry.Relative), output)) throw new InvalidDataException("中文资源包缺少：" + entry.Relative);
-                        layout.VerifyInstalled(entry);
-                    }
-                    layout.Commit();
-                };
-            string shown = Path.Combine(Runtime, "credit.shown"); Action<Action<int,int>> run = prepare;
+            Action<Action<int, int>> prepare = delegate (Action<int, int> progress) {
+                for (int n = 0; n < missing.Count; n++) {
+                    CompactLayout.Item entry = missing[n];
+                    string output = Path.Combine(Runtime, entry.Relative);
+                    Directory.CreateDirectory(Path.GetDirectoryName(output));
+                    progress(n + 1, missing.Count);
+                    // exe already carries the in-memory encoding patch from above, so delta
+                    // copies take the patched bytes.
+                    if (entry.Relative == EngineExe) LanguagePack.PrepareEngine(exe, output);
+                    else if (!language.PrepareArchive(entry.Relative, Path.Combine(GameRoot, entry.Relative), output)) throw new InvalidDataException("中文资源包缺少：" + entry.Relative);
+                    layout.VerifyInstalled(entry);
+                }
+                layout.Commit();
+            };
+            string shown = Path.Combine(Runtime, "credit.shown");
             // credit.shown is written only after the credit screen returns without an exception,
             // so a failed first run shows the credits again.
-            if (quiet || File.Exists(shown)) run(delegate(int current,int total){}); else { ShowCredit(run); File.WriteAllText(shown, "1"); }
+            if (quiet || File.Exists(shown)) prepare(delegate(int current,int total){}); else { ShowCredit(prepare); File.WriteAllText(shown, "1"); }
         }
         if (hasPatch) {
             layout.RetireOldMirrors();
@@ -187,14 +185,12 @@ internal static class ChineseGame
                 label.Font = typeface;
                 label.Text = "简体中文翻译与校对\nOpenAI Codex · Sakura-GalTransl · Qwen3";
                 splash.Controls.Add(label);
-                FormClosingEventHandler lockClosing = null;
                 using (ManualResetEvent ready = new ManualResetEvent(false)) {
                     Exception failure = null;
                     int current = 0, total = 0;
                     Stopwatch visible = new Stopwatch();
                     // The splash cannot be closed until the background work has set ready.
-                    lockClosing = delegate (object sender, FormClosingEventArgs e) { if (!ready.WaitOne(0)) e.Cancel = true; };
-                    splash.FormClosing += lockClosing;
+                    splash.FormClosing += delegate (object sender, FormClosingEventArgs e) { if (!ready.WaitOne(0)) e.Cancel = true; };
                     timer.Interval = 140;
                     // The splash closes only after the work is done and it has been visible for at
                     // least 1600 ms. Progress text appears only if work is still running after
