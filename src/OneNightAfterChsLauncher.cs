@@ -384,10 +384,10 @@ internal sealed class LanguagePack : IDisposable
         // Code page 932 is Shift-JIS. Names are decoded with it so they match the keys under
         // entries/<archive>/ in the pack.
         int replaced = 0; Encoding shiftJis = Encoding.GetEncoding(932);
-        for (int i = 0; i < (long)entries; i++) {
+        for (int i = 0; i < entries; i++) {
             int record = i * 128, terminator = Array.IndexOf(index, (byte)0, record, 96); if (terminator < 0) throw new InvalidDataException("游戏资源名称损坏。");
             string name = shiftJis.GetString(index, record, terminator - record);
-            uint oldOffset = BitConverter.ToUInt32(index, record + 96), oldSize = BitConverter.ToUInt32(index, record + 100);
+            uint oldOffset = BitConverter.ToUInt32(index, record + 96), size = BitConverter.ToUInt32(index, record + 100);
             // Offsets are relative to the end of the index, not the file start. The output index
             // has the same length as the input one, so output data starts at the same dataStart.
             // For example, 3 entries give a 384-byte index and dataStart 400.
@@ -399,18 +399,18 @@ internal sealed class LanguagePack : IDisposable
                 bool added = translated.FullName == "entries/system.arc/ipl._bp" || translated.FullName == "entries/sysprg.arc/anmdef._bp";
                 using (Stream content = added ? typeof(LanguagePack).Assembly.GetManifestResourceStream(name) : translated.Open()) {
                     if (content == null) throw new InvalidDataException("中文入口缺少资源索引。");
-                    // oldSize is reused to hold the new size written back to the index below.
-                    long length = added ? content.Length : translated.Length; Copy(content, output, length); oldSize = checked((uint)length);
+                    // size becomes the translated entry's size, written back to the index below.
+                    long length = added ? content.Length : translated.Length; Copy(content, output, length); size = checked((uint)length);
                 }
                 replaced++;
             } else {
                 // Untranslated entries are read by their recorded offset but written one after
                 // another in index order, so gaps or reordering in the source archive do not carry
                 // over.
-                if (dataStart + oldOffset + oldSize > input.Length) throw new InvalidDataException("原版资源目录中的位置损坏。");
-                input.Position = dataStart + oldOffset; Copy(input, output, oldSize);
+                if (dataStart + oldOffset + size > input.Length) throw new InvalidDataException("原版资源目录中的位置损坏。");
+                input.Position = dataStart + oldOffset; Copy(input, output, size);
             }
-            Buffer.BlockCopy(BitConverter.GetBytes(newOffset), 0, index, record + 96, 4); Buffer.BlockCopy(BitConverter.GetBytes(oldSize), 0, index, record + 100, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(newOffset), 0, index, record + 96, 4); Buffer.BlockCopy(BitConverter.GetBytes(size), 0, index, record + 100, 4);
         }
         // Every translated entry must match a name in the archive. An entry whose name appears
         // nowhere leaves this count short.
@@ -418,6 +418,6 @@ internal sealed class LanguagePack : IDisposable
         // The index was first written with the old values only to reserve space. It is rewritten
         // here once every offset and size is known, which is why the output stream must be
         // seekable.
-        output.Position = 16; output.Write(index, 0, index.Length);
+        output.Position = header.Length; output.Write(index, 0, index.Length);
     }
 }
