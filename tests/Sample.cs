@@ -80,8 +80,9 @@ internal static class Sample {
     /// encoding offset has been patched in memory.</summary>
     internal static byte[] Program() {
         int offset = (int)Private("EncodingOffset");
-        byte[] exe = new byte[offset + 7];
-        Array.Copy((byte[])Private("Utf8Instruction"), 0, exe, offset, 7);
+        byte[] patched = (byte[])Private("Utf8Instruction");
+        byte[] exe = new byte[offset + patched.Length];
+        Array.Copy(patched, 0, exe, offset, patched.Length);
         return exe;
     }
 
