@@ -100,6 +100,10 @@ internal sealed class CompactLayout {
             string runtimeFile = Path.Combine(runtime, item.Relative);
             FileInfo file = new FileInfo(runtimeFile);
             if (!file.Exists || file.Length != item.Size || (file.Attributes & FileAttributes.ReparsePoint) != 0) continue;
+            // The runtime copy is kept when a folder between runtime and the file is a reparse point.
+            string folder = Path.GetDirectoryName(runtimeFile);
+            while (folder.Length > runtime.Length && RegularDirectory(folder)) folder = Path.GetDirectoryName(folder);
+            if (folder.Length > runtime.Length) continue;
             string gameFile = Path.Combine(game, item.Relative);
             // The runtime copy is deleted only if the game copy is the same file or both hash to
             // the manifest digest.

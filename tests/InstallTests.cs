@@ -95,8 +95,16 @@ public class InstallTests {
         Assert.Equal(0, link(gameFile, mirror));
         new CompactLayout(game, runtime).RetireOldMirrors();
         Assert.False(File.Exists(mirror));
+        // A folder inside the mirror that links to the game's own folder reaches the game's copy.
+        string folder = Path.Combine(game, "Archive", "old");
+        Directory.CreateDirectory(folder); File.Copy(gameFile, Path.Combine(folder, "data01000.arc"));
+        Assert.Equal(0, symlink(folder, Path.Combine(runtime, "Archive", "old")));
+        new CompactLayout(game, runtime).RetireOldMirrors();
+        Assert.True(File.Exists(Path.Combine(folder, "data01000.arc")));
     }
 
     [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
     private static extern int link(string existing, string created);
+    [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
+    private static extern int symlink(string existing, string created);
 }
